@@ -53,6 +53,6 @@ public static class NamingEngine
         var baseName = Path.GetFileNameWithoutExtension(name).ToUpperInvariant();
         // Matches CON, PRN, AUX, NUL, COM1-COM9 and LPT1-LPT9, comparing only the part before the
         // last dot, so "con.txt" is rejected too.
-        return baseName is "CON" or "PRN" or "AUX" or "NUL" or (baseName.Length == 4 && (baseName.StartsWith("COM", StringComparison.Ordinal) || baseName.StartsWith("LPT", StringComparison.Ordinal)) && baseName[3] is >= '1' and <= '9');
+        return baseName is "CON" or "PRN" or "AUX" or "NUL" || (baseName.Length == 4 && (baseName.StartsWith("COM", StringComparison.Ordinal) || baseName.StartsWith("LPT", StringComparison.Ordinal)) && baseName[3] is >= '1' and <= '9');
     }
 }
